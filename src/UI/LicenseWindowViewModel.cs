@@ -3,6 +3,7 @@ using System.Windows;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using CALVEDEX.Core;
+using LicenseManager = CALVEDEX.Core.LicenseManager;
 
 namespace CALVEDEX.UI;
 
@@ -160,6 +161,14 @@ public sealed class LicenseWindowViewModel : INotifyPropertyChanged
 
     private void Close()
     {
+        foreach (Window w in Application.Current.Windows)
+        {
+            if (ReferenceEquals(w.DataContext, this))
+            {
+                w.Close();
+                return;
+            }
+        }
     }
 
     private void OnPropertyChanged([CallerMemberName] string? name = null)

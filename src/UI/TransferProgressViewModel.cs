@@ -91,7 +91,7 @@ public sealed class TransferProgressViewModel : INotifyPropertyChanged
 
         CurrentId = p.Id ?? "";
 
-        var dir = p.Direction == TransferDirection.Send ? "Отправка" : "Получение";
+        var dir = p.Direction == TransferDirection.Sending ? "Отправка" : "Получение";
         var kind = p.Kind == TransferKind.Files ? "файлов" : "текста";
         Title = $"{dir} {kind}";
 
@@ -118,9 +118,9 @@ public sealed class TransferProgressViewModel : INotifyPropertyChanged
         FilePercent = p.FileTotalBytes > 0 ? p.FilePercent : 0;
 
         // показ при старте передачи
-        if (p.Phase == TransferPhase.Start)
+        if (p.Phase == TransferPhase.Begin)
         {
-            // Phases other than Start and End leave visibility unchanged.
+            // Phases other than Begin and End leave visibility unchanged.
             IsVisible = true;
         }
         else if (p.Phase == TransferPhase.End)
