@@ -86,6 +86,7 @@ namespace MasterHubStandIn
         {
             string type = (string)jo["type"] ?? "";
             string id = SafeName((string)jo["id"]);
+            bool current = id != null && id == _rxId;
             switch (type)
             {
                 case "v2_offer_request": await SendOfferAsync(ct); break;
@@ -94,12 +95,12 @@ namespace MasterHubStandIn
                 case "v2_close": await SendAsync(Close(jo), ct); break;
                 case "clip_request": await SendTextTransferAsync(ct); break;
                 case "clip_begin": BeginReceive(id, (string)jo["kind"]); break;
-                case "clip_file_begin": if (id == _rxId) BeginFile(jo); break;
-                case "clip_chunk": if (id == _rxId) AppendChunk(jo); break;
-                case "clip_file_end": if (id == _rxId) EndFile((int?)jo["i"] ?? 0); break;
-                case "clip_cancel": if (id == _rxId) DropReceive(); break;
+                case "clip_file_begin": if (current) BeginFile(jo); break;
+                case "clip_chunk": if (current) AppendChunk(jo); break;
+                case "clip_file_end": if (current) EndFile((int?)jo["i"] ?? 0); break;
+                case "clip_cancel": if (current) DropReceive(); break;
                 case "clip_end":
-                    if (id != null && id == _rxId)
+                    if (current)
                     {
                         EndReceive();
                         await SendAsync(new JsonObject { ["type"] = "clip_applied", ["id"] = id }, ct);
