@@ -73,7 +73,7 @@ namespace CALVEDEX
         public bool StatsVisible
         {
             get => _statsVisible;
-            set { _statsVisible = value; OnPropertyChanged(); }
+            private set { _statsVisible = value; OnPropertyChanged(); }
         }
 
         public string StatsText

@@ -51,9 +51,13 @@ namespace CALVEDEX.ClipboardV2.Ole
             _dispatcher = dispatcher;
         }
 
+        /// <summary>
+        /// Queued, not waited for: the caller is the control socket's receive loop, which the STA
+        /// thread may itself be waiting on while it serves a read of the previous offer.
+        /// </summary>
         public void SetClipboard(IDataObject dataObject)
         {
-            _dispatcher.Invoke(() =>
+            _dispatcher.BeginInvoke(new Action(() =>
             {
                 int hr = OleSetClipboard(dataObject);
                 if (hr < 0)
@@ -63,7 +67,7 @@ namespace CALVEDEX.ClipboardV2.Ole
                 }
                 _current = dataObject;
                 ClipV2Log.Info("OleSetClipboard OK");
-            });
+            }));
         }
     }
 }
