@@ -34,6 +34,7 @@ namespace CALVEDEX
 
         private bool _statsVisible;
         private string _statsText = "";
+        // The counters below change only on the video receive loop, where frames are decoded too.
         private long _receivedBytes;
         private long _frames;
         private int _fps;
@@ -107,7 +108,7 @@ namespace CALVEDEX
 
         private static async Task RunLoopAsync(string name, Func<Task> loop)
         {
-            try { await Task.Run(loop).ConfigureAwait(false); }
+            try { await loop().ConfigureAwait(false); }
             catch (Exception ex) { VideoLog.Warn(name + " loop ended: " + ex.Message); }
         }
 
@@ -126,7 +127,7 @@ namespace CALVEDEX
         private Task OnVideoMessage(WebSocketMessageType type, byte[] data)
         {
             if (type != WebSocketMessageType.Binary) return Task.CompletedTask;
-            Interlocked.Add(ref _receivedBytes, data.Length);
+            _receivedBytes += data.Length;
             lock (_decoderLock) _decoder?.Feed(data);
             return Task.CompletedTask;
         }
@@ -153,7 +154,7 @@ namespace CALVEDEX
                 _framesThisSecond = 0;
                 _fpsClock.Restart();
             }
-            StatsText = $"{w}x{h} | {_fps} fps | кадров: {_frames} | принято: {Interlocked.Read(ref _receivedBytes) / 1024} КБ";
+            StatsText = $"{w}x{h} | {_fps} fps | кадров: {_frames} | принято: {_receivedBytes / 1024} КБ";
             FrameReady?.Invoke(w, h, bgra);
         }
 
