@@ -97,8 +97,10 @@ namespace CALVEDEX
             try
             {
                 // -4 is the Win32 per-monitor v2 awareness context.
-                SetProcessDpiAwarenessContext(new IntPtr(-4));
-                CALVEDEX.Video.VideoLog.Info("dpi=permonitorv2 enabled");
+                if (SetProcessDpiAwarenessContext(new IntPtr(-4)))
+                    CALVEDEX.Video.VideoLog.Info("dpi=permonitorv2 enabled");
+                else
+                    CALVEDEX.Video.VideoLog.Warn("dpi=permonitorv2 enable failed");
             }
             catch (Exception ex)
             {

@@ -179,6 +179,7 @@ namespace CALVEDEX
             _control.Dispose();
             _video.Dispose();
             _v2Progress.Dispose();
+            V2Rpc?.Dispose();
             lock (_decoderLock)
             {
                 _decoder?.Dispose();

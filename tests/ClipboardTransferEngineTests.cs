@@ -42,7 +42,7 @@ namespace CALVEDEX.Tests
         [Fact]
         public void FilesTransfer_LandsInItsTempFolderUnderItsRelativePaths()
         {
-            Assert.True(Feed("{\"type\":\"clip_begin\",\"id\":\"t1\",\"kind\":\"files\",\"items\":3,\"totalBytes\":11,\"roots\":[\"docs\"]}"));
+            Assert.True(Feed("{\"type\":\"clip_begin\",\"id\":\"t1\",\"kind\":\"files\",\"items\":4,\"totalBytes\":11,\"roots\":[\"docs\"]}"));
             Feed("{\"type\":\"clip_file_begin\",\"id\":\"t1\",\"i\":0,\"rel\":\"docs\",\"isDir\":true}");
             Feed("{\"type\":\"clip_file_begin\",\"id\":\"t1\",\"i\":1,\"rel\":\"docs/sub/a.txt\",\"len\":11,\"isDir\":false}");
             Feed("{\"type\":\"clip_chunk\",\"id\":\"t1\",\"part\":\"file\",\"i\":1,\"idx\":0,\"data\":\"" + B64("hello ") + "\"}");
@@ -52,12 +52,15 @@ namespace CALVEDEX.Tests
             // A name that climbs out of the transfer folder stays inside it.
             Feed("{\"type\":\"clip_file_begin\",\"id\":\"t1\",\"i\":2,\"rel\":\"../../escape.txt\",\"len\":0}");
             Feed("{\"type\":\"clip_file_end\",\"id\":\"t1\",\"i\":2}");
+            Feed("{\"type\":\"clip_file_begin\",\"id\":\"t1\",\"i\":3,\"rel\":\"a/ .. / .. /spaced.txt\",\"len\":0}");
+            Feed("{\"type\":\"clip_file_end\",\"id\":\"t1\",\"i\":3}");
             Assert.True(Feed("{\"type\":\"clip_end\",\"id\":\"t1\"}"));
 
             string dir = Path.Combine(SideDir, "t1");
             Assert.Equal("hello world", File.ReadAllText(Path.Combine(dir, "docs", "sub", "a.txt")));
             Assert.True(File.Exists(Path.Combine(dir, "escape.txt")));
-            Assert.Equal(new[] { TransferPhase.Begin, TransferPhase.Item, TransferPhase.Progress, TransferPhase.Progress, TransferPhase.Item, TransferPhase.End },
+            Assert.True(File.Exists(Path.Combine(dir, "a", "spaced.txt")));
+            Assert.Equal(new[] { TransferPhase.Begin, TransferPhase.Item, TransferPhase.Progress, TransferPhase.Progress, TransferPhase.Item, TransferPhase.Item, TransferPhase.End },
                 _progress.Select(p => p.Phase));
             Assert.All(_progress, p => Assert.Equal(TransferDirection.Receiving, p.Direction));
             Assert.Equal((11L, 11L), (_progress.Last().DoneBytes, _progress.Last().TotalBytes));

@@ -364,7 +364,7 @@ namespace CALVEDEX.ClipboardV2
             if (n == 0)
             {
                 // End of file alone does not finish the transfer. TryFinishRtlTransferIfDone ends
-                // it only when no handles remain open.
+                // it only when no handles remain open and every byte has been read.
                 TryFinishRtlTransferIfDone(offer);
             }
 
@@ -401,12 +401,13 @@ namespace CALVEDEX.ClipboardV2
 
             if (t == null) return;
 
-            // Finishing depends only on all handles being closed, not on the byte count.
+            // A target that opens, reads and closes each file in turn leaves no handle open between
+            // files, so the transfer also waits until every byte has been read.
             bool noOpenHandles = t.Handles.IsEmpty;
             bool doneOk = (t.TotalBytes <= 0) || (t.DoneBytes >= t.TotalBytes);
 
             // 모든 핸들이 정리되면(다운로드 종료) 전체 세션 종료
-            if (noOpenHandles)
+            if (noOpenHandles && doneOk)
             {
                 lock (_rtlLock)
                 {

@@ -15,7 +15,7 @@ namespace CALVEDEX.ClipboardV2
     /// their replies by rid, and it answers the same requests for files found on the local
     /// clipboard.
     /// </summary>
-    public sealed class V2ClipboardRpc
+    public sealed class V2ClipboardRpc : IDisposable
     {
         /// <summary>
         /// Maps an offer id to the absolute paths of its files. The index in a v2_open request is a
@@ -28,8 +28,8 @@ namespace CALVEDEX.ClipboardV2
         /// </summary>
         private readonly ConcurrentDictionary<string, TaskCompletionSource<JObject>> _pending = new ConcurrentDictionary<string, TaskCompletionSource<JObject>>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Holds streams opened by v2_open until a v2_close for the same handle id removes and
-        /// disposes them.
+        /// Holds streams opened by v2_open until a v2_close for the same handle id, or Dispose at
+        /// the end of the session, removes and disposes them.
         /// </summary>
         private readonly ConcurrentDictionary<Guid, FileStream> _handles = new ConcurrentDictionary<Guid, FileStream>();
 
@@ -356,13 +356,36 @@ namespace CALVEDEX.ClipboardV2
             TaskCompletionSource<JObject> tcs = new TaskCompletionSource<JObject>(TaskCreationOptions.RunContinuationsAsynchronously);
             _pending[rid] = tcs;
 
-            await _sendTextAsync(req.ToString(Formatting.None), ct).ConfigureAwait(false);
-
-            // The wait ends only when the reply arrives or ct is canceled. Cancellation completes
-            // the task as canceled.
-            using (ct.Register(delegate { tcs.TrySetCanceled(); }))
+            try
             {
-                return await tcs.Task.ConfigureAwait(false);
+                await _sendTextAsync(req.ToString(Formatting.None), ct).ConfigureAwait(false);
+
+                // The wait ends only when the reply arrives or ct is canceled. Cancellation
+                // completes the task as canceled.
+                using (ct.Register(delegate { tcs.TrySetCanceled(); }))
+                {
+                    return await tcs.Task.ConfigureAwait(false);
+                }
+            }
+            finally
+            {
+                // A canceled or failed request leaves no waiter behind.
+                _pending.TryRemove(rid, out _);
+            }
+        }
+
+        /// <summary>
+        /// Closes the files still open for the remote side when the session ends.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (Guid handleId in _handles.Keys)
+            {
+                FileStream fs;
+                if (_handles.TryRemove(handleId, out fs))
+                {
+                    try { fs.Dispose(); } catch { }
+                }
             }
         }
 

@@ -275,6 +275,11 @@ namespace CALVEDEX.Core
                 {
                     return false;
                 }
+                finally
+                {
+                    // Acked or timed out, the waiter is done with.
+                    lock (_txLock) _awaitApplied.Remove(id);
+                }
             }
         }
 
@@ -351,6 +356,7 @@ namespace CALVEDEX.Core
                     {
                         if (_awaitApplied.TryGetValue(id, out var tcs))
                             tcs.TrySetResult(true);
+                        _awaitApplied.Remove(id);
                     }
                 }
                 return true;
@@ -537,8 +543,9 @@ namespace CALVEDEX.Core
             for (int i = 0; i < items.Count; i++)
             {
                 string full = items[i];
-                // Math.Min keeps the index in range when roots is shorter than items.
-                string root = roots[Math.Min(i, roots.Length - 1)];
+                // Each item takes its own name; one without a name, such as "C:\", is skipped.
+                string root = Path.GetFileName(full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                if (string.IsNullOrWhiteSpace(root)) continue;
 
                 if (Directory.Exists(full))
                 {
@@ -1095,9 +1102,9 @@ namespace CALVEDEX.Core
             var safeParts = new List<string>(parts.Length);
             foreach (var p0 in parts)
             {
-                if (p0 == "." || p0 == "..") continue;
+                // Trimmed first, so " .. " is dropped like "..".
                 var p = p0.Trim();
-                if (p.Length == 0) continue;
+                if (p.Length == 0 || p == "." || p == "..") continue;
 
                 // remove invalid filename chars
                 foreach (var ch in Path.GetInvalidFileNameChars())

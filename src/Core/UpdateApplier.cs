@@ -72,7 +72,21 @@ namespace CALVEDEX.Core
                 // This process runs from the new executable, so its own file is what gets copied
                 // over the target.
                 var currentExe = Process.GetCurrentProcess().MainModule.FileName;
-                File.Copy(currentExe, targetExePath, overwrite: true);
+                try
+                {
+                    File.Copy(currentExe, targetExePath, overwrite: true);
+                }
+                catch
+                {
+                    // Puts the old EXE back, so a failed copy never leaves the application
+                    // without one.
+                    if (File.Exists(backup))
+                    {
+                        TryDelete(targetExePath);
+                        File.Move(backup, targetExePath);
+                    }
+                    throw;
+                }
 
                 // удаляем бэкап
                 TryDelete(backup);

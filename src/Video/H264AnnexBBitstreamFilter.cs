@@ -33,13 +33,19 @@ namespace CALVEDEX.Video
             // the NAL length size and parameter sets.
             rc = ffmpeg.avcodec_parameters_from_context(ctx->par_in, codecCtx);
             if (rc < 0)
+            {
+                ffmpeg.av_bsf_free(&ctx);
                 throw new InvalidOperationException("avcodec_parameters_from_context failed: " + rc);
+            }
 
             ctx->time_base_in = codecCtx->time_base;
 
             rc = ffmpeg.av_bsf_init(ctx);
             if (rc < 0)
+            {
+                ffmpeg.av_bsf_free(&ctx);
                 throw new InvalidOperationException("av_bsf_init failed: " + rc);
+            }
 
             // Stored only after av_bsf_init succeeds, so IsReady means fully initialised.
             _bsf = ctx;

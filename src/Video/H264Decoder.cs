@@ -32,17 +32,25 @@ namespace CALVEDEX.Video
             _codecCtx = ffmpeg.avcodec_alloc_context3(codec);
             if (_codecCtx == null) throw new InvalidOperationException("avcodec_alloc_context3 failed");
 
+            // Each failure below frees what was already allocated, since the caller gets no
+            // object to dispose.
             if (ffmpeg.avcodec_open2(_codecCtx, codec, null) < 0)
+            {
+                Dispose();
                 throw new InvalidOperationException("avcodec_open2 failed");
+            }
 
             _parser = ffmpeg.av_parser_init((int)AVCodecID.AV_CODEC_ID_H264);
-            if (_parser == null) throw new InvalidOperationException("av_parser_init failed");
+            if (_parser == null) { Dispose(); throw new InvalidOperationException("av_parser_init failed"); }
 
             _frame = ffmpeg.av_frame_alloc();
             _pkt = ffmpeg.av_packet_alloc();
 
             if (_frame == null || _pkt == null)
+            {
+                Dispose();
                 throw new InvalidOperationException("alloc frame/packet failed");
+            }
         }
 
         public void Feed(byte[] data)

@@ -38,9 +38,11 @@ namespace CALVEDEX.ClipboardV2.Ole
 
         public int Skip(int celt)
         {
-            // The index is clamped so it never moves past the end of the array.
-            _index = System.Math.Min(_index + celt, _items.Length);
-            return _index >= _items.Length ? 1 : Native.S_OK;
+            // The index is clamped so it never moves past the end of the array; S_FALSE only when
+            // fewer than celt formats were left to skip.
+            int skipped = System.Math.Min(celt, _items.Length - _index);
+            _index += skipped;
+            return skipped == celt ? Native.S_OK : 1;
         }
 
         public int Reset()
@@ -51,7 +53,7 @@ namespace CALVEDEX.ClipboardV2.Ole
 
         public void Clone(out IEnumFORMATETC newEnum)
         {
-            newEnum = new FormatEtcEnumerator(_items);
+            newEnum = new FormatEtcEnumerator(_items) { _index = _index };
         }
     }
 }
