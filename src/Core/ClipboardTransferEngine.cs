@@ -528,8 +528,10 @@ namespace CALVEDEX.Core
             if (items.Count == 0) return "";
 
             // Корни (что пользователь скопировал) — чтобы визуально было "1‑в‑1".
-            var roots = items
+            var names = items
                 .Select(p => Path.GetFileName(p.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)))
+                .ToArray();
+            var roots = names
                 .Where(n => !string.IsNullOrWhiteSpace(n))
                 .ToArray();
 
@@ -544,7 +546,7 @@ namespace CALVEDEX.Core
             {
                 string full = items[i];
                 // Each item takes its own name; one without a name, such as "C:\", is skipped.
-                string root = Path.GetFileName(full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                string root = names[i];
                 if (string.IsNullOrWhiteSpace(root)) continue;
 
                 if (Directory.Exists(full))
