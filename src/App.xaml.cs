@@ -34,7 +34,7 @@ namespace CALVEDEX
 
                 // This path returns before the mutex is taken, so it can run while another copy
                 // holds it.
-                CALVEDEX.Core.UpdateApplier.RunApplyModeAsync(exe, pid);
+                Core.UpdateApplier.RunApplyModeAsync(exe, pid);
                 return;
             }
 
@@ -57,11 +57,11 @@ namespace CALVEDEX
             {
                 if (System.Windows.Forms.SystemInformation.TerminalServerSession)
                 {
-                    System.Windows.MessageBox.Show(
+                    MessageBox.Show(
                         "Запустите на компьютере (RDP/терминальная сессия не поддерживается).",
                         "DalraVio",
-                        System.Windows.MessageBoxButton.OK,
-                        System.Windows.MessageBoxImage.Warning);
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
                     Shutdown();
                     return;
                 }
@@ -84,10 +84,10 @@ namespace CALVEDEX
                 return;
             }
 
-            CALVEDEX.ClipboardV2.ClipV2Log.Enabled = false;
-            CALVEDEX.ClipboardV2.ClipV2Log.Info("=== CLIPV2 LOG ENABLED ===");
+            ClipboardV2.ClipV2Log.Enabled = false;
+            ClipboardV2.ClipV2Log.Info("=== CLIPV2 LOG ENABLED ===");
 
-            CALVEDEX.ClipboardV2.ViewerHotkeyHook.Install();
+            ClipboardV2.ViewerHotkeyHook.Install();
 
             base.OnStartup(e);
         }
@@ -98,13 +98,13 @@ namespace CALVEDEX
             {
                 // -4 is the Win32 per-monitor v2 awareness context.
                 if (SetProcessDpiAwarenessContext(new IntPtr(-4)))
-                    CALVEDEX.Video.VideoLog.Info("dpi=permonitorv2 enabled");
+                    Video.VideoLog.Info("dpi=permonitorv2 enabled");
                 else
-                    CALVEDEX.Video.VideoLog.Warn("dpi=permonitorv2 enable failed");
+                    Video.VideoLog.Warn("dpi=permonitorv2 enable failed");
             }
             catch (Exception ex)
             {
-                try { CALVEDEX.Video.VideoLog.Warn("dpi=permonitorv2 enable failed: " + ex.Message); } catch { }
+                try { Video.VideoLog.Warn("dpi=permonitorv2 enable failed: " + ex.Message); } catch { }
             }
         }
 

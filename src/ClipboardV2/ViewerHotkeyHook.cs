@@ -98,7 +98,7 @@ namespace CALVEDEX.ClipboardV2
                 // handlers.
                 ClipV2Log.Info("Preview Ctrl+C intercepted in viewer (class hook)");
 
-                ClipboardV2.V2ClipboardRpc rpc = vm.V2Rpc;
+                V2ClipboardRpc rpc = vm.V2Rpc;
                 if (rpc == null)
                 {
                     ClipV2Log.Warn("V2Rpc is NULL in viewer hook (connection not ready?)");
@@ -115,7 +115,7 @@ namespace CALVEDEX.ClipboardV2
                         ClipV2Log.Info("TX v2_offer_request (delayed)");
                         // CancellationToken.None means closing the window does not cancel a
                         // request already scheduled.
-                        await rpc.RequestOfferFromRemoteAsync(System.Threading.CancellationToken.None).ConfigureAwait(false);
+                        await rpc.RequestOfferFromRemoteAsync(CancellationToken.None).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {

@@ -21,7 +21,7 @@ namespace CALVEDEX.Core
     /// - подтверждение применения на удалённой стороне (clip_applied);
     /// - передачу списка корней файлов (1‑в‑1).
     /// </summary>
-    public sealed class ClipboardTransferEngine : CALVEDEX.Core.ITransferProgressSource
+    public sealed class ClipboardTransferEngine : ITransferProgressSource
     {
         // 32KB chunks.
         private const int ChunkBytes = 32 * 1024;
@@ -896,7 +896,7 @@ namespace CALVEDEX.Core
                 Id = id;
                 Kind = kind;
                 // Example: side "host" gives a folder of the form <temp>\…\host\<id>.
-                _tempDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "AeroDeskClipboard", side, id);
+                _tempDir = Path.Combine(Path.GetTempPath(), "AeroDeskClipboard", side, id);
                 Directory.CreateDirectory(_tempDir);
                 _roots = roots ?? Array.Empty<string>();
                 _progress = progress ?? (_ => { });

@@ -47,7 +47,7 @@ namespace CALVEDEX.Video
 
                 _inited = true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 VideoLog.Exception("FFmpeg init: FAILED", ex);
                 // Rethrown after logging, so callers such as the decoder constructor fail rather

@@ -153,12 +153,12 @@ namespace CALVEDEX.Video
 
                 ffmpeg.sws_scale(
                     _sws,
-                    (byte*[])frame->data,
-                    (int[])frame->linesize,
+                    frame->data,
+                    frame->linesize,
                     0,
                     h,
-                    (byte*[])dstData,
-                    (int[])dstLine);
+                    dstData,
+                    dstLine);
             }
 
             // Raised synchronously on the thread that called Feed.
