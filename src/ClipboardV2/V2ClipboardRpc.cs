@@ -148,16 +148,16 @@ namespace CALVEDEX.ClipboardV2
                         try { offer = BuildOfferFromLocalClipboard(); } catch (Exception ex) { ClipV2Log.Warn("BuildOfferFromLocalClipboard failed attempt=" + attempt.ToString() + " :: " + ex.Message); }
                         if (offer != null) break;
                         Thread.Sleep(50);
-                }
-                if (offer == null)
-                {
-                    ClipV2Log.Warn("offer_request: no file-drop data in clipboard after retries");
-                    // The error reply uses a fresh offer id that is not stored in _offers, so any
-                    // v2_open for it gets "offer not found".
-                    JObject err = new JObject { ["type"] = "v2_offer_meta", ["offerId"] = Guid.NewGuid().ToString("D"), ["err"] = "no_filedrop", ["items"] = new JArray() };
-                    _sendTextAsync(err.ToString(Formatting.None), ct);
-                    return true;
-                }
+                    }
+                    if (offer == null)
+                    {
+                        ClipV2Log.Warn("offer_request: no file-drop data in clipboard after retries");
+                        // The error reply uses a fresh offer id that is not stored in _offers, so any
+                        // v2_open for it gets "offer not found".
+                        JObject err = new JObject { ["type"] = "v2_offer_meta", ["offerId"] = Guid.NewGuid().ToString("D"), ["err"] = "no_filedrop", ["items"] = new JArray() };
+                        _sendTextAsync(err.ToString(Formatting.None), ct);
+                        return true;
+                    }
 
                     // The paths are stored before the meta is sent, so a v2_open that follows at
                     // once can resolve its index.
@@ -234,9 +234,9 @@ namespace CALVEDEX.ClipboardV2
                         items.Add(new RemoteFileItem(path, size, mtimeUtc, attr));
                     }
 
-                            ClipV2Log.Info("RX v2_offer_meta items=" + items.Count.ToString() + " offerId=" + offerId.ToString("D"));
+                    ClipV2Log.Info("RX v2_offer_meta items=" + items.Count.ToString() + " offerId=" + offerId.ToString("D"));
 
-                RemoteFileOfferMeta meta = new RemoteFileOfferMeta(_sessionGuid, offerId, items);
+                    RemoteFileOfferMeta meta = new RemoteFileOfferMeta(_sessionGuid, offerId, items);
                     // The handler is copied to a local first, so an unsubscribe between the check
                     // and the call cannot leave it null.
                     Action<RemoteFileOfferMeta> h = RemoteOfferReceived;
@@ -569,14 +569,14 @@ namespace CALVEDEX.ClipboardV2
             return RunSta(delegate
             {
                 bool has = System.Windows.Clipboard.ContainsFileDropList();
-            ClipV2Log.Info("Clipboard probe: ContainsFileDropList=" + (has ? "true" : "false"));
+                ClipV2Log.Info("Clipboard probe: ContainsFileDropList=" + (has ? "true" : "false"));
                 if (!has)
                 {
                     return null;
                 }
 
                 List<string> paths = System.Windows.Clipboard.GetFileDropList().Cast<string>().ToList();
-            ClipV2Log.Info("Clipboard probe: FileDropList count=" + paths.Count.ToString());
+                ClipV2Log.Info("Clipboard probe: FileDropList count=" + paths.Count.ToString());
                 if (paths.Count == 0)
                 {
                     return null;

@@ -46,11 +46,11 @@ namespace CALVEDEX.ClipboardV2
             ClipV2Log.Info("ViewerHotkeyHook installed (PreviewKeyDown, handledEventsToo=true)");
         }
 
-                        /// <summary>
-                        /// F8 is checked first and marked handled only when a view model is
-                        /// present.
-                        /// </summary>
-                        private static void OnPreviewKeyDown(object sender, KeyEventArgs e)
+        /// <summary>
+        /// F8 is checked first and marked handled only when a view model is
+        /// present.
+        /// </summary>
+        private static void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             try
             {
