@@ -96,7 +96,7 @@ namespace CALVEDEX.ClipboardV2
         // 세션별 엔드포인트(서버 연결 시점에 등록)
         private readonly Dictionary<Guid, ISessionClipboardEndpoint> _endpoints = new Dictionary<Guid, ISessionClipboardEndpoint>();
 
-        // 현재 Ctrl+V를 받을 창(ClientForm)이 이 세션인지
+        // 현재 Ctrl+V를 받을 창(RemoteDesktopWindow)이 이 세션인지
         private Guid _activeSessionId;
 
         // 마지막으로 클립보드에 올린 Remote->로컬 오퍼
@@ -118,7 +118,7 @@ namespace CALVEDEX.ClipboardV2
                 _activeOffer = null;
         }
 
-        // ClientForm Activate/Deactivate 로 호출해서 우선 세션을 바꿔둠
+        // RemoteDesktopWindow Activate/Deactivate 로 호출해서 우선 세션을 바꿔둠
         public void SetActiveSession(Guid sessionId)
         {
             _activeSessionId = sessionId;

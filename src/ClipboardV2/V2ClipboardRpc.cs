@@ -210,26 +210,26 @@ namespace CALVEDEX.ClipboardV2
 
                     foreach (JToken t in arr)
                     {
-                        JObject jo2 = t as JObject;
-                        if (jo2 == null)
+                        JObject itemObj = t as JObject;
+                        if (itemObj == null)
                         {
                             continue;
                         }
 
                         // Remote paths are reduced to safe relative segments. A missing path
                         // becomes "file.bin".
-                        string path = NormalizeRelativePath((string)jo2["path"] ?? "file.bin");
-                        long size = (long?)jo2["size"] ?? 0L;
+                        string path = NormalizeRelativePath((string)itemObj["path"] ?? "file.bin");
+                        long size = (long?)itemObj["size"] ?? 0L;
 
                         DateTime mtimeUtc;
                         // A missing or unparseable time falls back to the current time.
-                        if (!DateTime.TryParse((string)jo2["mtimeUtc"], out mtimeUtc))
+                        if (!DateTime.TryParse((string)itemObj["mtimeUtc"], out mtimeUtc))
                         {
                             mtimeUtc = DateTime.UtcNow;
                         }
 
                         // Only the low 32 bits of the value survive the cast to uint.
-                        uint attr = (uint)((long?)jo2["attr"] ?? 0L);
+                        uint attr = (uint)((long?)itemObj["attr"] ?? 0L);
 
                         items.Add(new RemoteFileItem(path, size, mtimeUtc, attr));
                     }

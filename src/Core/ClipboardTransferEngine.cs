@@ -1102,10 +1102,10 @@ namespace CALVEDEX.Core
 
             var parts = relPath.Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
             var safeParts = new List<string>(parts.Length);
-            foreach (var p0 in parts)
+            foreach (var rawPart in parts)
             {
                 // Trimmed first, so " .. " is dropped like "..".
-                var p = p0.Trim();
+                var p = rawPart.Trim();
                 if (p.Length == 0 || p == "." || p == "..") continue;
 
                 // remove invalid filename chars
