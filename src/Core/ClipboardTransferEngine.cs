@@ -354,9 +354,8 @@ namespace CALVEDEX.Core
                 {
                     lock (_txLock)
                     {
-                        if (_awaitApplied.TryGetValue(id, out var tcs))
+                        if (_awaitApplied.Remove(id, out var tcs))
                             tcs.TrySetResult(true);
-                        _awaitApplied.Remove(id);
                     }
                 }
                 return true;
